@@ -86,6 +86,14 @@ namespace Mock5
             
             if (api == name)
             {
+                this.call_count += 1;
+
+                // The check comes after the increment, so exactly count calls are allowed.
+                if (call_count > count)
+                {
+                    WrongCallCount();
+                }
+
                 Dictionary<string, object> inputdata = input;
 
                 if (inputlist.Count == 0)
@@ -94,17 +102,9 @@ namespace Mock5
                 }
                 else
                 {
-                    // call_count is incremented only after this, so call n uses inputlist[n-1];
-                    // once calls run past the list, the index goes out of range.
-                    inputdata = inputlist[call_count];
-                }
-
-                this.call_count += 1;
-
-                // The check comes after the increment, so exactly count calls are allowed.
-                if (call_count > count)
-                {
-                    WrongCallCount();
+                    // call_count has already been incremented, so subtracting 1 picks the entry
+                    // for this call.
+                    inputdata = inputlist[call_count-1];
                 }
 
                 // 쿼리 문자열이 일치하는 지
