@@ -54,7 +54,18 @@ namespace Mock5
                     while (true)
                     {
                         HttpListenerContext c = listener.GetContext();                        
-                        HandleRequest(c);
+                        try
+                        {
+                            HandleRequest(c);
+                        }
+                        catch (Exception e)
+                        {
+                            // A fault in one call is printed and that call is answered as a
+                            // server error; the loop goes on serving the calls after it.
+                            Console.WriteLine("요청을 처리하지 못했습니다 : " + c.Request.Url + ", " + e.Message);
+                            c.Response.StatusCode = 500;
+                            c.Response.Close();
+                        }
                     }
                 }
                 catch
@@ -78,8 +89,8 @@ namespace Mock5
             HttpListenerRequest request = context.Request;            
 
             // Only the first path segment is compared, in lower case; for example "/Create/x"
-            // matches "create".
-            string api = (request.Url.Segments[1].TrimEnd('/')).ToLower();
+            // matches "create", and the root path "/" matches no API.
+            string api = request.Url.Segments.Length > 1 ? (request.Url.Segments[1].TrimEnd('/')).ToLower() : "";
             var bodyStream = new StreamReader(request.InputStream, request.ContentEncoding);            
             NameValueCollection nameValueCollection = HttpUtility.ParseQueryString(request.Url.Query);
             Console.WriteLine(String.Format("[{0}] ", request.Url));

@@ -81,7 +81,9 @@ namespace Mock5.Tests
         [InlineData("wrong query", "id에 대한 쿼리 값이 일치하지 않습니다 : 100b, 100a이어야 합니다")]
         [InlineData("create twice", "Microservice 호출 횟수를 초과했습니다, 호출 횟수 : 2, 최대 호출 횟수 : 1")]
         [InlineData("slow reply", "요구되는 응답시간 : 즉시 응답")]
-        public void TesterReportsFault(string backEndCase, string message)
+        [InlineData("call that fails, then another", "요청을 처리하지 못했습니다 : http://127.0.0.1:8011/create?100a",
+            "호출 횟수 : 2, 최대 호출 횟수 : 1")]
+        public void TesterReportsFault(string backEndCase, params string[] messages)
         {
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:8080/");
@@ -109,6 +111,10 @@ namespace Mock5.Tests
                                 await Task.Delay(1500);
                                 await Reply(context, "{\"id\": \"100a\", \"total\": \"1\"}");
                                 break;
+                            case "call that fails, then another":
+                                await client.GetAsync("http://127.0.0.1:8011/create?100a");
+                                await client.GetStringAsync("http://127.0.0.1:8011/create?id=100a");
+                                break;
                         }
                     }
                 });
@@ -116,7 +122,8 @@ namespace Mock5.Tests
             try
             {
                 string output = RunTester();
-                Assert.True(output.Contains(message), output);
+                foreach (string message in messages)
+                    Assert.True(output.Contains(message), output);
                 Assert.DoesNotContain("테스트에 성공했습니다!", output);
             }
             finally
