@@ -82,10 +82,8 @@ namespace Mock5
             listener.Stop();
         }
 
-        private void HandleRequest(object c)
+        private void HandleRequest(HttpListenerContext context)
         {
-            HttpListenerContext context = (HttpListenerContext)c;
-            
             HttpListenerRequest request = context.Request;            
 
             // Only the first path segment is compared, in lower case; for example "/Create/x"
