@@ -89,7 +89,6 @@ namespace Mock5
             // Only the first path segment is compared, in lower case; for example "/Create/x"
             // matches "create", and the root path "/" matches no API.
             string api = request.Url.Segments.Length > 1 ? (request.Url.Segments[1].TrimEnd('/')).ToLower() : "";
-            var bodyStream = new StreamReader(request.InputStream, request.ContentEncoding);            
             NameValueCollection nameValueCollection = HttpUtility.ParseQueryString(request.Url.Query);
             Console.WriteLine(String.Format("[{0}] ", request.Url));
             
