@@ -220,7 +220,6 @@ namespace Mock5
                     // The expected result carries the error service's reply and addmedia's
                     // queuetotal, so both branches must finish before the workflow replies.
                     result = HttpGetSync("workflow3", 2);
-                    var ret = result?.ToObject<Dictionary<string, object>>();
                     expected = new JObject();
                     expected["queueid"] = "q001";
                     expected["queuetotal"] = "1";
@@ -312,7 +311,6 @@ namespace Mock5
                     Console.WriteLine("workflow3의 성공 케이스를 테스트합니다.");
                     Thread.Sleep(1000);
                     result = HttpGetSync("workflow3", 3);
-                    var ret = result?.ToObject<Dictionary<string, object>>();
                     expected = new JObject();
                     expected["queueid"] = "q002";
                     expected["queuetotal"] = "3";
